@@ -33,7 +33,7 @@ namespace NET.Extensions.Hangfire.SqlServer
             if (option == null)
             {
                 throw new Exception("無法取得選項");
-            };
+            }
 
             var connectionString = getConnectionString(option);
 

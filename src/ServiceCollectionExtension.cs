@@ -25,7 +25,7 @@ namespace NET.Extensions.Hangfire.SqlServer
             THangfireOption? option = services.BuildServiceProvider().GetRequiredService<IOptions<THangfireOption>>().Value ?? throw new Exception("無法取得選項");
             
             // 嘗試取得資料庫連線字串
-            string? connectionString = getConnectionString(option) ?? null;
+            string? connectionString = getConnectionString(option);
             // An empty or whitespace connection string returns the collection untouched, so
             // neither Hangfire nor the helper is registered.
             if (string.IsNullOrWhiteSpace(connectionString)) return services;

@@ -64,7 +64,7 @@ namespace NET.Extensions.Hangfire.SqlServer.Helpers
                         while (reader.Read())
                         {
                             // 反序列化 Data 屬性
-                            string data = reader["Data"]?.ToString() ?? null;
+                            string? data = reader["Data"]?.ToString();
                             if (!string.IsNullOrEmpty(data))
                             {
                                 yield return JsonConvert.DeserializeObject<QueueModel>(data);
